@@ -52,16 +52,18 @@ namespace Sda.Tests
         [Fact]
         public async Task HttpCallsGetAndDeleteAPageAndAnswerCompressed()
         {
-            var results = await Serve(StubsData.UsbPrinter("USB401"), new[] { "snmp", "ledm" }, "ws-http",
+            // The calls arrive together and are served at once, so each has a page of its own.
+            var port = StubsData.Port("USB401", StubsData.UsbDeviceId, "{}", "DevMgmt/ProductConfigDyn.xml", StubsData.ProductConfig, "Jobs/Old.xml", "<old/>");
+            var results = await Serve(port, new[] { "snmp", "ledm" }, "ws-http",
                 "http", "{\"Method\":\"GET\",\"Path\":\"/DevMgmt/ProductConfigDyn.xml\",\"WorkItemId\":\"h1\"}",
-                "http", "{\"Method\":\"DELETE\",\"Path\":\"/DevMgmt/ProductConfigDyn.xml\",\"WorkItemId\":\"h2\"}");
+                "http", "{\"Method\":\"DELETE\",\"Path\":\"/Jobs/Old.xml\",\"WorkItemId\":\"h2\"}");
 
             Assert.All(results, r => Assert.Equal("HttpMessageResult", (string)r["method"]));
             var get = results.Single(r => (string)r["argument"]["WorkItemId"] == "h1")["argument"];
             Assert.Equal(200, (int)get["StatusCode"]);
             Assert.Equal(StubsData.ProductConfig, Inflate((string)get["Content"]));
             Assert.Equal(200, (int)results.Single(r => (string)r["argument"]["WorkItemId"] == "h2")["argument"]["StatusCode"]);
-            Assert.False(File.Exists(StubsData.Page("USB401", "DevMgmt/ProductConfigDyn.xml")));
+            Assert.False(File.Exists(StubsData.Page("USB401", "Jobs/Old.xml")));
         }
 
         [Fact]
