@@ -15,12 +15,12 @@ namespace IXVEVO.Sda.Client
     /// </summary>
     public class SmartDeviceAgentRestApi : ServiceClient<SmartDeviceAgentRestApi>, ISmartDeviceAgentRestAPI
     {
+        private readonly Uri _baseUri;
+
         public SmartDeviceAgentRestApi(Uri baseUri)
         {
-            BaseUri = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
+            _baseUri = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
         }
-
-        public Uri BaseUri { get; }
 
         public async Task<DeviceAcknowledgement> SendDeviceAnnouncementAsync(DeviceAnnouncement device, CancellationToken cancellationToken)
         {
@@ -42,7 +42,7 @@ namespace IXVEVO.Sda.Client
 
         private async Task<HttpOperationResponse<T>> SendAsync<T>(HttpMethod method, string path, object body, CancellationToken cancellationToken)
         {
-            var request = new HttpRequestMessage(method, BaseUri.AbsoluteUri.TrimEnd('/') + "/" + path);
+            var request = new HttpRequestMessage(method, _baseUri.AbsoluteUri.TrimEnd('/') + "/" + path);
             if (body != null)
             {
                 request.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");

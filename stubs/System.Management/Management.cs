@@ -16,10 +16,9 @@ namespace System.Management
 
     public class ManagementScope
     {
-        public ManagementScope(string path) { Path = path; }
-        public string Path { get; }
-        public bool IsConnected { get; private set; }
-        public void Connect() { IsConnected = true; }
+        // There is one namespace of instances, the wmi folder, so the path is not looked at.
+        public ManagementScope(string path) { }
+        public void Connect() { }
     }
 
     public class PropertyData
@@ -33,7 +32,6 @@ namespace System.Management
     {
         private readonly List<PropertyData> items;
         internal PropertyDataCollection(List<PropertyData> items) { this.items = items; }
-        public int Count => items.Count;
         public PropertyData this[string name] =>
             items.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         public IEnumerator<PropertyData> GetEnumerator() => items.GetEnumerator();
@@ -66,13 +64,14 @@ namespace System.Management
             @"^\s*(\w+)\s*=\s*""((?:[^""\\]|\\.)*)""\s*", RegexOptions.Singleline);
         private static readonly Regex And = new Regex(@"^AND\s", RegexOptions.IgnoreCase);
 
-        public ManagementObjectSearcher(string query) { Query = query; }
-        public string Query { get; }
+        private readonly string query;
+
+        public ManagementObjectSearcher(string query) { this.query = query; }
 
         public ManagementObjectCollection Get()
         {
-            var m = Select.Match(Query ?? "");
-            if (!m.Success) throw new ManagementException("Invalid query: " + Query);
+            var m = Select.Match(query ?? "");
+            if (!m.Success) throw new ManagementException("Invalid query: " + query);
             var filters = new List<KeyValuePair<string, string>>();
             if (m.Groups[2].Success)
             {
@@ -80,12 +79,12 @@ namespace System.Management
                 while (true)
                 {
                     var c = Condition.Match(rest);
-                    if (!c.Success) throw new ManagementException("Invalid query: " + Query);
+                    if (!c.Success) throw new ManagementException("Invalid query: " + query);
                     filters.Add(new KeyValuePair<string, string>(c.Groups[1].Value, Regex.Replace(c.Groups[2].Value, @"\\(.)", "$1")));
                     rest = rest.Substring(c.Length);
                     if (rest.Length == 0) break;
                     var a = And.Match(rest);
-                    if (!a.Success) throw new ManagementException("Invalid query: " + Query);
+                    if (!a.Success) throw new ManagementException("Invalid query: " + query);
                     rest = rest.Substring(a.Length);
                 }
             }

@@ -89,10 +89,12 @@ namespace Sda.Tests
             var answer = await handler.DoSnmpWorkAsync(new SnmpHttpWorkRequest { Method = "POST", Content = SnmpGetSysUptime, WorkItemId = "w4" });
             var bad = await handler.DoSnmpWorkAsync(new SnmpHttpWorkRequest { Method = "POST", Content = Base64("not snmp"), WorkItemId = "w5" });
 
+            var answerBytes = Convert.FromBase64String(answer.Content);
+
             Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
             Assert.Equal("w4", answer.WorkItemId);
             // GetResponse ending in INTEGER 4242.
-            Assert.Equal(new byte[] { 0x02, 0x02, 0x10, 0x92 }, Convert.FromBase64String(answer.Content).Skip(Convert.FromBase64String(answer.Content).Length - 4));
+            Assert.Equal(new byte[] { 0x02, 0x02, 0x10, 0x92 }, answerBytes.Skip(answerBytes.Length - 4));
             Assert.Equal(HttpStatusCode.NotFound, bad.StatusCode);
             Assert.Null(bad.Content);
         }

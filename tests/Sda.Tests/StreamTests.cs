@@ -28,7 +28,7 @@ namespace Sda.Tests
                 await StandInServer.Queue(deviceId, calls[i], calls[i + 1]);
             }
 
-            using (var stream = new WorkStream(new HttpWorkHandler(new UioDevice()), new PMLWorkHandler(new UioDevice(), new SnmpConverter()), new HubConnectionFactory()))
+            using (var stream = NewStream())
             using (var cancellationTokenSource = new CancellationTokenSource())
             {
                 stream.Initialize(StandInServer.BaseUrl, deviceId, port, "MFG:IXVEVO;", protocols);
@@ -39,6 +39,11 @@ namespace Sda.Tests
                 return results;
             }
         }
+
+        /// <summary>
+        /// A stream with the handlers and connection factory the agent's start gives it.
+        /// </summary>
+        private static WorkStream NewStream() => new WorkStream(new HttpWorkHandler(new UioDevice()), new PMLWorkHandler(new UioDevice(), new SnmpConverter()), new HubConnectionFactory());
 
         private static string Inflate(string compressed)
         {
@@ -142,7 +147,7 @@ namespace Sda.Tests
         public async Task DisconnectStopsTheConnection()
         {
             var port = StubsData.UsbPrinter("USB407");
-            using (var stream = new WorkStream(new HttpWorkHandler(new UioDevice()), new PMLWorkHandler(new UioDevice(), new SnmpConverter()), new HubConnectionFactory()))
+            using (var stream = NewStream())
             using (var cancellationTokenSource = new CancellationTokenSource())
             {
                 stream.Initialize(StandInServer.BaseUrl, "ws-disconnect", port, "MFG:IXVEVO;", new[] { "ledm" });

@@ -36,8 +36,9 @@ namespace Sda.Tests
             File.WriteAllText(Path.Combine(folder, "mib.json"), mibJson);
             for (var i = 0; i < pages.Length; i += 2)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Page(port, pages[i])));
-                File.WriteAllText(Page(port, pages[i]), pages[i + 1]);
+                var page = Page(port, pages[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(page));
+                File.WriteAllText(page, pages[i + 1]);
             }
 
             return port;
