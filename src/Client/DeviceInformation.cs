@@ -128,10 +128,14 @@ namespace IXVEVO.Sda.Client
             Logger.Log(LoggerLevel.Trace, logSource, "Retrieving device information, port=" + portName);
 
             // Reset on every call so a result from an earlier port cannot make this call look
-            // complete.
+            // complete or be reported for this port.
             _modelSet = false;
             _serialSet = false;
             _protocolsSet = false;
+            Manufacturer = null;
+            Mcid = null;
+            SerialNumber = null;
+            SerialNumberSnmpPdu = null;
 
             if (string.IsNullOrEmpty(portName))
                 return false;
@@ -540,7 +544,10 @@ namespace IXVEVO.Sda.Client
                     {
                         // Rebuilt in a fixed MCT, MCL, MCV order, e.g. "MCT:a;MCL:b;MCV:c;", which
                         // is the form HasWsProtocol searches for "MCL:EN".
-                        Mcid = "MCT:" + deviceIdFields["mct"] + ";MCL:" + deviceIdFields["mcl"] + ";MCV:" + deviceIdFields["mcv"] + ";";
+                        // A missing MCL or MCV is left empty, so the fields after it are still read.
+                        deviceIdFields.TryGetValue("mcl", out var mcl);
+                        deviceIdFields.TryGetValue("mcv", out var mcv);
+                        Mcid = "MCT:" + deviceIdFields["mct"] + ";MCL:" + mcl + ";MCV:" + mcv + ";";
                         Logger.Log(LoggerLevel.Debug, logSource, "Retrieved MCID via Device Fields, port=" + portName + ", mcid=" + Mcid);
                     }
 

@@ -50,6 +50,34 @@ namespace Sda.Tests
         }
 
         [Fact]
+        public async Task MctWithoutMclOrMcvStillGivesTheSerialNumber()
+        {
+            var port = StubsData.Port("USB103", "MFG:IXVEVO;MDL:Mct Only;MCT:MF;SN:CNMCT00001;", "{\"1.3.6.1.2.1.1.3.0\": 1}");
+            var info = new DeviceInformation();
+
+            Assert.True(await info.GetDeviceInformationAsync(port));
+
+            Assert.Equal("MCT:MF;MCL:;MCV:;", info.Mcid);
+            Assert.Equal("CNMCT00001", info.SerialNumber);
+        }
+
+        [Fact]
+        public async Task ASecondPortKeepsNothingOfTheFirst()
+        {
+            var first = StubsData.Port("USB104", "MFG:IXVEVO;MDL:Ws;MCT:MF;MCL:EN;MCV:1.0;SN:CNWS000001;", "{\"1.3.6.1.2.1.1.3.0\": 1}");
+            var second = StubsData.Port("USB105", "MDL:Plain;", "{\"1.3.6.1.2.1.1.3.0\": 1}", "DevMgmt/ProductConfigDyn.xml", StubsData.ProductConfig);
+            var info = new DeviceInformation();
+            Assert.True(await info.GetDeviceInformationAsync(first));
+
+            Assert.True(await info.GetDeviceInformationAsync(second));
+
+            Assert.Null(info.Manufacturer);
+            Assert.Null(info.Mcid);
+            Assert.Equal(new[] { "snmp", "ledm" }, info.SupportedProtocols);
+            Assert.Equal("CNUSB00001", info.SerialNumber);
+        }
+
+        [Fact]
         public async Task PortWithoutPrinterOrSerialNumberIsNotValid()
         {
             Assert.False(await new DeviceInformation().GetDeviceInformationAsync("USB199"));
