@@ -253,7 +253,9 @@ namespace IXVEVO.Sda.Client
                 {
                     LogHeader("HttpWorkHandler.DoPostPutWorkAsync", header);
 
-                    deviceRequest.SetHeader(header.Key, header.Value);
+                    // A caller's own Host header is not passed on, so the HOST value above stays.
+                    if (!string.Equals(header.Key, "HOST", StringComparison.OrdinalIgnoreCase))
+                        deviceRequest.SetHeader(header.Key, header.Value);
                 }
 
                 Logger.Log(LoggerLevel.Debug, "HttpWorkHandler.DoPostPutWorkAsync",
