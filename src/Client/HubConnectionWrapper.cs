@@ -11,10 +11,10 @@ namespace IXVEVO.Sda.Client
     public class HubConnectionWrapper : IHubConnectionWrapper, IDisposable
     {
         /// <summary>
-        /// 600000 ms is ten minutes. It is the default poll interval for WaitForDone, so a
+        /// 1000 ms is one second. It is the default poll interval for WaitForDone, so a
         /// disconnect can be noticed up to that long after it happens.
         /// </summary>
-        private const int DefaultWaitDelay = 600000;
+        private const int DefaultWaitDelay = 1000;
         private HubConnection HubConnection { get; set; }
         private static readonly Common.Tracer Logger = new Common.Tracer(nameof(HubConnectionWrapper));
 
@@ -50,11 +50,11 @@ namespace IXVEVO.Sda.Client
             return this.HubConnection.CreateHubProxy(proxyName);
         }
 
-        public void StartAsync()
+        public Task StartAsync()
         {
-            // The task from Start is not awaited, so this returns before the connection is
-            // established.
-            this.HubConnection.Start();
+            // The task from Start is returned, so the caller can await the connection and learn
+            // when it fails.
+            return this.HubConnection.Start();
         }
 
         [SuppressMessage("Microsoft.Naming", "CA2204:Literals should be spelled correctly", MessageId = "StopNow")]

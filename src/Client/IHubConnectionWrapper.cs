@@ -13,7 +13,7 @@ namespace IXVEVO.Sda.Client
 
         IHubProxy CreateHubProxy(string proxyName);
 
-        void StartAsync();
+        Task StartAsync();
 
         void StopNow();
 

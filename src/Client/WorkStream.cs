@@ -137,11 +137,10 @@ namespace IXVEVO.Sda.Client
                     if (protocol.Equals("pml", StringComparison.OrdinalIgnoreCase))
                     {
                         SupportPml = true;
-                        break;
+                        continue;
                     }
 
                     SupportHttp = true;
-                    break;
                 }
             }
 
@@ -206,7 +205,7 @@ namespace IXVEVO.Sda.Client
                     connection.OnClosed += this.OnConnectionClosed;
                     connection.OnError += this.OnConnectionError;
 
-                    connection.StartAsync();
+                    await connection.StartAsync();
                     Logger.Log(
                         Tracer.LoggerLevel.Info,
                         "WorkStream.Run",

@@ -111,6 +111,19 @@ namespace Sda.Tests
         }
 
         [Fact]
+        public async Task StreamWithHttpAndPmlServesBoth()
+        {
+            var port = StubsData.Port("USB408", StubsData.UsbDeviceId, "{\"" + HandlerTests.SerialOid + "\": \"CNBOTH0001\"}", "DevMgmt/ProductConfigDyn.xml", StubsData.ProductConfig);
+
+            var results = await Serve(port, new[] { "http", "pml" }, "ws-both",
+                "http", "{\"Method\":\"GET\",\"Path\":\"/DevMgmt/ProductConfigDyn.xml\",\"WorkItemId\":\"b1\"}",
+                "pml", "{\"Operation\":\"get\",\"OidList\":[\"" + HandlerTests.SerialOid + "\"],\"WorkItemId\":\"b2\"}");
+
+            Assert.Equal(200, (int)results.Single(r => (string)r["method"] == "HttpMessageResult")["argument"]["StatusCode"]);
+            Assert.Equal("CNBOTH0001", (string)results.Single(r => (string)r["method"] == "PmlMessageResult")["argument"]["ValueCollection"][0]["Value"]);
+        }
+
+        [Fact]
         public async Task SnmpHttpCallIsForwardedToTheDevice()
         {
             var results = await Serve(StubsData.UsbPrinter("USB404"), new[] { "snmp", "ledm" }, "ws-snmp",
@@ -163,9 +176,33 @@ namespace Sda.Tests
 
                 Assert.True(await StandInServer.HasWork("ws-disconnect"));
                 Assert.Single(await StandInServer.Results("ws-disconnect"));
-                cancellationTokenSource.Cancel();
+                Assert.True(run.IsCompleted);
                 await run;
             }
+        }
+
+        [Fact]
+        public async Task StreamWhoseConnectionFailsIsNotConnected()
+        {
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                using (var stream = NewStream())
+                using (var cancellationTokenSource = new CancellationTokenSource())
+                {
+                    stream.Initialize(StandInServer.BaseUrl + "/missing", "ws-failed", StubsData.UsbPrinter("USB409"), "MFG:IXVEVO;", new[] { "ledm" });
+                    await stream.Run(cancellationTokenSource);
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.DoesNotContain("Workstream connected", log.ToString());
+            Assert.Contains("Caught exception during workstream execution", log.ToString());
         }
     }
 }
