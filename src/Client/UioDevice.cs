@@ -63,8 +63,13 @@ namespace IXVEVO.Sda.Client
             try
             {
                 // Address here names the type's static factory. On failure the assignment never
-                // happens, so the previous Address stays.
-                Address = Address.CreateAddressFromPortName(portName);
+                // happens, so the previous Address stays. On success the previous Address and the
+                // connections cached on it are released, and later ones are made on the new one.
+                var address = Address.CreateAddressFromPortName(portName);
+                Dispose(true);
+                _httpRequest?.Dispose();
+                _httpRequest = null;
+                Address = address;
                 return true;
             }
             catch (Exception ex)

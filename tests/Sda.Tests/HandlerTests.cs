@@ -155,6 +155,18 @@ namespace Sda.Tests
         }
 
         [Fact]
+        public async Task PmlWorkOnAnotherPortReadsThatPort()
+        {
+            var handler = new PMLWorkHandler(new UioDevice(), new SnmpConverter());
+            var get = new PMLWorkRequest { Operation = "get", OidList = new[] { SerialOid } };
+
+            await handler.DoWorkAsync(StubsData.Port("DOT4_204", "MDL:A;", "{\"" + SerialOid + "\": \"CNA\"}"), get);
+            var response = await handler.DoWorkAsync(StubsData.Port("DOT4_205", "MDL:B;", "{\"" + SerialOid + "\": \"CNB\"}"), get);
+
+            Assert.Equal("CNB", response.ValueCollection.Single().Value);
+        }
+
+        [Fact]
         public void ConverterRejectsTextThatIsNotOfTheNamedType()
         {
             var converter = new SnmpConverter();
