@@ -121,7 +121,6 @@ namespace IXVEVO.Sda.Client
                 _logger.Log(
                     Tracer.LoggerLevel.Info,
                     "UIODevice.HTTPResponse.GetContent",
-                    $"httpResponseStatus={Response.GetStatusCode()}, " +
                     "exception=" + ex.GetType().Name + ", msg=Caught exception attempting to read response content.");
             }
             catch (Exception ex)
@@ -129,7 +128,6 @@ namespace IXVEVO.Sda.Client
                 _logger.Log(
                     Tracer.LoggerLevel.Info,
                     "UIODevice.HTTPResponse.GetContent",
-                    $"httpResponseStatus={Response.GetStatusCode()}, " +
                     "exception=" + ex.GetType().Name + ", msg=Caught exception attempting to read response content.");
             }
 
