@@ -42,10 +42,9 @@ namespace IXVEVO.Sda.Common
             try
             {
                 toReturn = Path.Combine(AppDataPath2, DataDirectoryName, ApplicationName);
-                // A candidate counts only if its log file exists and its whole text equals the
-                // file name, compared ignoring case. Any read failure, such as a missing file or
-                // folder or denied access, falls through to the next candidate.
-                if (File.ReadAllText(Path.Combine(toReturn, LogFilename)).Equals(LogFilename, StringComparison.InvariantCultureIgnoreCase))
+                // A candidate counts only if its log file exists; otherwise, or on any failure,
+                // the next candidate is tried.
+                if (File.Exists(Path.Combine(toReturn, LogFilename)))
                 {
                     return toReturn;
                 }
@@ -58,7 +57,7 @@ namespace IXVEVO.Sda.Common
                 // The SysWOW64 profile path is tried before this one, so if both hold a matching
                 // log file, the SysWOW64 path wins.
                 toReturn = Path.Combine(AppDataPath1, DataDirectoryName, ApplicationName);
-                if (File.ReadAllText(Path.Combine(toReturn, LogFilename)).Equals(LogFilename, StringComparison.InvariantCultureIgnoreCase))
+                if (File.Exists(Path.Combine(toReturn, LogFilename)))
                 {
                     return toReturn;
                 }

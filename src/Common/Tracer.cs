@@ -5,7 +5,7 @@ namespace IXVEVO.Sda.Common
 {
     /// <summary>
     /// Writes one line per entry to the console and appends it to the agent's log file in
-    /// DirectoryFinder's log folder.
+    /// DirectoryFinder's data folder, where FindAppDataPath looks for it.
     /// </summary>
     public class Tracer
     {
@@ -36,7 +36,7 @@ namespace IXVEVO.Sda.Common
                 Console.WriteLine(line);
                 try
                 {
-                    File.AppendAllText(Path.Combine(DirectoryFinder.GetDynamicLogDirectory(null), DirectoryFinder.LogFilename), line + Environment.NewLine);
+                    File.AppendAllText(Path.Combine(DirectoryFinder.AppDataDirectory, DirectoryFinder.LogFilename), line + Environment.NewLine);
                 }
                 catch (Exception)
                 {
