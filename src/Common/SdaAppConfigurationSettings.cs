@@ -64,10 +64,6 @@ namespace IXVEVO.Sda.Common
                             // This setting does not exist yet, add it
                             hpSettings.Add(item.Key, item.Value.Value);
                         }
-
-                        // Cleared before the file is written. If Save then throws, these items are
-                        // no longer dirty and will not be retried.
-                        item.Value.IsDirty = false;
                     }
                 }
 
@@ -75,9 +71,16 @@ namespace IXVEVO.Sda.Common
                 // ConfigurationManager read see the new values instead of cached ones.
                 hpConfig.Save(ConfigurationSaveMode.Modified);
                 ConfigurationManager.RefreshSection(hpConfig.AppSettings.SectionInformation.Name);
+
+                // Cleared only once the file is written, so after a failed Save the items are
+                // still dirty and are written by the next one.
+                foreach (var item in _items.Values)
+                    item.IsDirty = false;
             }
             catch (ConfigurationErrorsException)
             {
+                // Passed on, so the caller does not take the settings as saved.
+                throw;
             }
         }
 
