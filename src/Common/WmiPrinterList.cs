@@ -132,7 +132,7 @@ namespace IXVEVO.Sda.Common
             var escapedName = (name ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
             using (var wmiSearcher = new ManagementObjectSearcher($"SELECT * FROM Win32_PnPEntity WHERE Name=\"{escapedName}\" AND PnPClass=\"PrintQueue\""))
             {
-                var collection = wmiSearcher.Get();
+                using var collection = wmiSearcher.Get();
                 // Get() does not return null here, so this compares Count with zero; an empty
                 // result means the queue has no PrintQueue PnP entity and the printer is not
                 // reported.
