@@ -25,28 +25,17 @@ namespace IXVEVO.Sda.Client
         }
         public bool GetValue(string oid, out object value)
         {
-            object temp;
-            var result = this.Connection.GetValue(oid, out temp);
-            value = temp;
-            return result;
+            return this.Connection.GetValue(oid, out value);
         }
 
         public bool GetNextValue(string oid, out string nextOid, out object value)
         {
-            object temp;
-            string temp2;
-            var result = this.Connection.GetNextValue(oid, out temp2, out temp);
-            value = temp;
-            nextOid = temp2;
-            return result;
+            return this.Connection.GetNextValue(oid, out nextOid, out value);
         }
 
         public bool GetValues(string[] oids, out object[] values)
         {
-            object[] temp;
-            var result = this.Connection.GetValues(oids, out temp);
-            values = temp;
-            return result;
+            return this.Connection.GetValues(oids, out values);
         }
 
         public bool SetValue(string oid, object value)
