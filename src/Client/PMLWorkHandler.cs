@@ -52,7 +52,7 @@ namespace IXVEVO.Sda.Client
             Logger.Log(LoggerLevel.Trace, "PMLWorkHandler.DoWorkAsync", "Starting PML Work", null);
             
             // The connection is read once, so every OID in this request uses the same one.
-            IMibConnection deviceRequest = UioDevice.MibConnection;
+            IMibConnection mibConnection = UioDevice.MibConnection;
 
             PMLWorkResponse response = new PMLWorkResponse()
             {
@@ -93,13 +93,9 @@ namespace IXVEVO.Sda.Client
                         switch (request.Operation.ToLowerInvariant())
                         {
                             case "get":
-                                object value;
-                                bool responseStatus;
+                                var responseStatus = mibConnection.GetValue(oid, out var value);
 
-                                responseStatus = deviceRequest.GetValue(oid, out value);
-
-                                var trimmedValue = TrimExtraBits(value);
-                                data.Value = trimmedValue;
+                                data.Value = TrimExtraBits(value);
                                 // The type comes from the raw value, not the trimmed string.
                                 data.ContentType = SnmpConverter.PmlTypeOf(value);
 
@@ -134,14 +130,9 @@ namespace IXVEVO.Sda.Client
 
                                 break;
                             case "getnext":
-                                object valueNext;
-                                string parameterNext;
-                                bool responseStatusNext;
+                                var responseStatusNext = mibConnection.GetNextValue(oid, out var nextOid, out var valueNext);
 
-                                responseStatusNext = deviceRequest.GetNextValue(oid, out parameterNext, out valueNext);
-
-                                var trimmedValueNext = TrimExtraBits(valueNext);
-                                data.Value = trimmedValueNext;
+                                data.Value = TrimExtraBits(valueNext);
                                 data.ContentType = SnmpConverter.PmlTypeOf(valueNext);
 
                                 // For this OID, a String result becomes SignedInteger, or
@@ -158,9 +149,9 @@ namespace IXVEVO.Sda.Client
 
                                 // Holds the OID the device returned as next, not the requested
                                 // one, so the caller can continue the walk from it.
-                                data.Oid = parameterNext;
+                                data.Oid = nextOid;
 
-                                Logger.Log(LoggerLevel.Debug, "PMLWorkHandler.DoWorkAsync", string.Format("PML GET NEXT Work result, sdaid={0}, oid={1}, status={2}, value={3}, nextoid={4}", sdaId, oid, responseStatusNext, data.Value, parameterNext), null);
+                                Logger.Log(LoggerLevel.Debug, "PMLWorkHandler.DoWorkAsync", string.Format("PML GET NEXT Work result, sdaid={0}, oid={1}, status={2}, value={3}, nextoid={4}", sdaId, oid, responseStatusNext, data.Value, nextOid), null);
 
                                 break;
                             case "set":
@@ -173,7 +164,7 @@ namespace IXVEVO.Sda.Client
                                     vStr = TrimExtraBits(vStr);
                                 }
                                 object val = SnmpConverter.GetPmlValue(vType, vStr);
-                                bool afterSetStatus = deviceRequest.SetValue(oid, val);
+                                bool afterSetStatus = mibConnection.SetValue(oid, val);
                                 data.Oid = oid;
                                 // Type and value describe the converted value that was sent, not
                                 // the raw input.
@@ -206,14 +197,14 @@ namespace IXVEVO.Sda.Client
             return response;
         }
         [SuppressMessage("Microsoft.Globalization", "CA1307:SpecifyStringComparison", MessageId = "System.String.StartsWith(System.String)")]
-        private static string TrimExtraBits(object toString)
+        private static string TrimExtraBits(object value)
         {
-            if (toString == null)
+            if (value == null)
             {
                 return string.Empty;
             }
 
-            string returnString = toString.ToString();
+            string returnString = value.ToString();
 
             if (!string.IsNullOrWhiteSpace(returnString) && returnString.Length < 2)
             {
