@@ -369,9 +369,9 @@ namespace IXVEVO.Sda.Client
                 // response is kept, base64 encoded, in SerialNumberSnmpPdu instead.
                 if (SupportedProtocols.Contains(SnmpProtocolType) && !_serialSet)
                 {
-                    using (var ledmClient = address.CreateHTTPRequest(StreamType.IOSTREAM_HTTP))
+                    using (var snmpClient = address.CreateHTTPRequest(StreamType.IOSTREAM_HTTP))
                     {
-                        await SetSnmpSerialNumberPduAsync(ledmClient);
+                        await SetSnmpSerialNumberPduAsync(snmpClient);
                     }
                 }
 
