@@ -23,8 +23,8 @@ namespace IXVEVO.Sda.Common
         private const string DataDirectoryName = "IXVEVO";
         private const string ApplicationName = @"HPSmartDeviceAgent\Service";
 
-        private const string AppDataPath1 = @"c:\Windows\System32\config\systemprofile\AppData\Roaming";
-        private const string AppDataPath2 = @"c:\Windows\SysWOW64\config\systemprofile\AppData\Roaming";
+        private const string System32AppDataPath = @"c:\Windows\System32\config\systemprofile\AppData\Roaming";
+        private const string SysWow64AppDataPath = @"c:\Windows\SysWOW64\config\systemprofile\AppData\Roaming";
 
         public const string LogFilename = "HPSmartDeviceAgent.log";
 
@@ -38,10 +38,10 @@ namespace IXVEVO.Sda.Common
 
             // Find the AppData path that is being used by SDA
 
-            // First try AppDataPath2
+            // First try SysWow64AppDataPath
             try
             {
-                toReturn = Path.Combine(AppDataPath2, DataDirectoryName, ApplicationName);
+                toReturn = Path.Combine(SysWow64AppDataPath, DataDirectoryName, ApplicationName);
                 // A candidate counts only if its log file exists; otherwise, or on any failure,
                 // the next candidate is tried.
                 if (File.Exists(Path.Combine(toReturn, LogFilename)))
@@ -51,12 +51,12 @@ namespace IXVEVO.Sda.Common
             }
             catch (Exception) { }
 
-            // AppDataPath2 didn't work.  Try AppDataPath1
+            // SysWow64AppDataPath didn't work.  Try System32AppDataPath
             try
             {
                 // The SysWOW64 profile path is tried before this one, so if both hold a matching
                 // log file, the SysWOW64 path wins.
-                toReturn = Path.Combine(AppDataPath1, DataDirectoryName, ApplicationName);
+                toReturn = Path.Combine(System32AppDataPath, DataDirectoryName, ApplicationName);
                 if (File.Exists(Path.Combine(toReturn, LogFilename)))
                 {
                     return toReturn;
